@@ -12,7 +12,7 @@ namespace PrestaConnect.Updater.Apply
         /// The backup folder sits beside the install rather than inside it, so a backup never
         /// archives earlier backups. For example, C:\App\ gives C:\App_backups.
         /// </summary>
-        public static string DefaultBackupDir(string installDir) => Path.GetFullPath(installDir).TrimEnd('\\') + "_backups";
+        public static string DefaultBackupDir(string installDir) => Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar) + "_backups";
 
         /// <summary>
         /// Accepts either separator and a leading one. Matches anything under Updater\, or a
@@ -44,13 +44,13 @@ namespace PrestaConnect.Updater.Apply
             for (int i = 2; File.Exists(zip); i++) zip = Path.Combine(backupDir, stamp + "_" + i + ".zip");
 
             // The trailing separator makes Substring yield a relative path without a leading
-            // backslash.
-            var root = Path.GetFullPath(installDir).TrimEnd('\\') + "\\";
+            // separator.
+            var root = Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             using (var z = ZipFile.Open(zip, ZipArchiveMode.Create))
             {
                 foreach (var f in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
                 {
-                    var rel = f.Substring(root.Length);
+                    var rel = f.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '\\');
                     if (Skipped(rel)) continue;
                     z.CreateEntryFromFile(f, rel.Replace('\\', '/'), CompressionLevel.Optimal);
                 }
@@ -65,7 +65,7 @@ namespace PrestaConnect.Updater.Apply
         /// </summary>
         public static void Restore(string backupZip, string installDir)
         {
-            var root = Path.GetFullPath(installDir).TrimEnd('\\') + "\\";
+            var root = Path.GetFullPath(installDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var failed = new List<string>();
             using (var z = ZipFile.OpenRead(backupZip))
             {

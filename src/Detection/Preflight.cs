@@ -82,8 +82,8 @@ namespace PrestaConnect.Updater.Detection
 
         private void CheckRunningProcess()
         {
-            // The trailing backslash keeps "C:\App" from matching a process under "C:\App2\".
-            string installFull = CanonicalPath(Path.GetFullPath(Install.InstallDir)).TrimEnd('\\') + "\\";
+            // The trailing separator keeps "C:\App" from matching a process under "C:\App2\".
+            string installFull = CanonicalPath(Path.GetFullPath(Install.InstallDir)).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             var own = new List<string>();
             int unknown = 0, otherInstall = 0;
             foreach (var name in new[] { "PRESTACONNECT", "PRESTACONNECT_CONFIG" })

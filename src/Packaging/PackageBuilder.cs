@@ -43,10 +43,10 @@ namespace PrestaConnect.Updater.Packaging
             Dictionary<string, string> map = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
             // A trailing separator is trimmed and exactly one is added back, so "C:\src" and
             // "C:\src\" both give "C:\src\", and "C:\src\Sub\a.dll" becomes "Sub/a.dll".
-            string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (string file in Directory.GetFiles(root, "*", SearchOption.AllDirectories))
             {
-                string rel = file.Substring(root.Length).Replace('\\', '/');
+                string rel = file.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/');
                 if (!IsExcluded(rel)) map[rel] = file;
             }
             return map;

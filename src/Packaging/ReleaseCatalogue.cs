@@ -143,11 +143,11 @@ namespace PrestaConnect.Updater.Packaging
         /// <summary>Chemins relatifs ("/") des fichiers d'un dossier.</summary>
         public static List<string> ListFolder(string dir)
         {
-            // The trailing "\" makes Substring remove the root together with its separator,
-            // leaving a relative path.
-            string root = Path.GetFullPath(dir).TrimEnd('\\') + "\\";
+            // The trailing separator makes Substring remove the root together with its
+            // separator, leaving a relative path.
+            string root = Path.GetFullPath(dir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Directory.GetFiles(root, "*", SearchOption.AllDirectories)
-                            .Select(f => f.Substring(root.Length).Replace('\\', '/'))
+                            .Select(f => f.Substring(root.Length).Replace(Path.DirectorySeparatorChar, '/'))
                             .Where(f => !PackageBuilder.IsExcluded(f)).ToList();
         }
 

@@ -201,12 +201,12 @@ namespace PrestaConnect.Updater.Packaging
 
         /// <summary>
         /// Throws if relative resolves outside baseDir, whether through ".." or an absolute path,
-        /// which Path.Combine would keep as given. The trailing "\" on root stops "C:\s\app2\x"
-        /// from counting as inside "C:\s\app".
+        /// which Path.Combine would keep as given. The trailing separator on root stops
+        /// "C:\s\app2\x" from counting as inside "C:\s\app".
         /// </summary>
         static string PathInside(string baseDir, string relative)
         {
-            string root = Path.GetFullPath(baseDir).TrimEnd('\\') + "\\";
+            string root = Path.GetFullPath(baseDir).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string full = Path.GetFullPath(Path.Combine(root, relative));
             if (!full.StartsWith(root, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidDataException("Chemin hors du dossier d'extraction : " + relative);
