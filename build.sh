@@ -10,3 +10,5 @@ host() { dotnet build stubs/HostApp -c Release -o "build/host/$1" -nologo -v q "
 host 3.2-12.25-91 -p:Version=3.2.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=91
 host 3.3-12.25-91 -p:Version=3.3.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=91
 host 3.3-12.25-90 -p:Version=3.3.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=90
+host 3.3-12.20-91 -p:Version=3.3.0.0 -p:SageInterop=12.20 -p:PrestaShopVersion=91
+host 3.4-12.25-91 -p:Version=3.4.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=91

@@ -1,0 +1,41 @@
+// Stand-in for Windows CNG's RSACng (System.Security.Cryptography), which Mono does not implement:
+// compiled into the updater only off Windows. The RSA work is done by RSA.Create().
+using System.Security.Cryptography;
+
+namespace PrestaConnect.Updater.Signing
+{
+    public sealed class RSACng : RSA
+    {
+        private readonly RSA _rsa;
+
+        public RSACng() : this(2048) { }
+
+        public RSACng(int keySize)
+        {
+            _rsa = RSA.Create(keySize);
+            KeySizeValue = keySize;
+        }
+
+        public override RSAParameters ExportParameters(bool includePrivateParameters) => _rsa.ExportParameters(includePrivateParameters);
+
+        public override void ImportParameters(RSAParameters parameters)
+        {
+            _rsa.ImportParameters(parameters);
+            KeySizeValue = _rsa.KeySize;
+        }
+
+        protected override byte[] HashData(byte[] data, int offset, int count, HashAlgorithmName hashAlgorithm)
+        {
+            using (var hash = HashAlgorithm.Create(hashAlgorithm.Name)) return hash.ComputeHash(data, offset, count);
+        }
+
+        public override bool VerifyHash(byte[] hash, byte[] signature, HashAlgorithmName hashAlgorithm, RSASignaturePadding padding) =>
+            _rsa.VerifyHash(hash, signature, hashAlgorithm, padding);
+
+        protected override void Dispose(bool disposing)
+        {
+            if (disposing) _rsa.Dispose();
+            base.Dispose(disposing);
+        }
+    }
+}
