@@ -45,6 +45,19 @@ namespace PrestaConnectUpdater.Tests
             return d;
         }
 
+        /// <summary>
+        /// Points the installation's PRESTACONNECT connection string at a new database of the SQL Server
+        /// stand-in that test.sh started; returns that database's SQLite file.
+        /// </summary>
+        public static string UseDatabase(string inst)
+        {
+            string catalog = "PC" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            string cfg = Path.Combine(inst, "PRESTACONNECT.exe.config");
+            File.WriteAllText(cfg, File.ReadAllText(cfg).Replace("Data Source=(local);Initial Catalog=PRESTACONNECT;Integrated Security=True",
+                "Data Source=127.0.0.1," + Environment.GetEnvironmentVariable("PC_SQLSERVER_PORT") + ";Initial Catalog=" + catalog + ";User ID=sa;Password=pc"));
+            return Path.Combine(Environment.GetEnvironmentVariable("PC_SQLSERVER_DATA"), catalog + ".db");
+        }
+
         /// <summary>A copy of a stand-in installation built by build.sh (build/host/&lt;name&gt;).</summary>
         public static string Install(string name, string dest = null)
         {
