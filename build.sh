@@ -13,3 +13,4 @@ host 3.3-12.25-91 -p:Version=3.3.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=9
 host 3.3-12.25-90 -p:Version=3.3.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=90
 host 3.3-12.20-91 -p:Version=3.3.0.0 -p:SageInterop=12.20 -p:PrestaShopVersion=91
 host 3.4-12.25-91 -p:Version=3.4.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=91
+host 3.3-12.25-91-mysql -p:Version=3.3.0.0 -p:SageInterop=12.25 -p:PrestaShopVersion=91 -p:WithMySql=true
