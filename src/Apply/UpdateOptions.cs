@@ -9,7 +9,7 @@ namespace PrestaConnect.Updater.Apply
     {
         /// <summary>
         /// BackupService.DefaultBackupDir derives &lt;InstallDir&gt;_backups from this folder after
-        /// removing a trailing backslash.
+        /// removing a trailing separator.
         /// </summary>
         public string InstallDir { get; set; }
         public string PackagePath { get; set; }     // .zip deja telecharge

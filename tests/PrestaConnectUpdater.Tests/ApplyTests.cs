@@ -47,6 +47,8 @@ namespace PrestaConnectUpdater.Tests
             File.WriteAllText(cfg, site);
             Assert.DoesNotContain("MySQLSecurityMode", site);
             File.WriteAllText(Path.Combine(inst, "Old.dll"), "old");
+            Directory.CreateDirectory(Path.Combine(inst, "Logs"));
+            File.WriteAllText(Path.Combine(inst, "Logs", "app.log"), "log");
             var pre = Cli.Run("preflight", inst);
             Assert.True(pre.Code == 0, pre.Out);
             Assert.Contains("[WARN] Journal des scripts SQL : Table UpdaterSchemaVersion absente", pre.Out);
@@ -66,6 +68,8 @@ namespace PrestaConnectUpdater.Tests
             Assert.Contains("2 script(s) enregistre(s)", Cli.Run("preflight", inst).Out);
 
             string backup = Directory.GetFiles(inst + "_backups", "*_v3.2.0.0.zip").Single();
+            using (var z = System.IO.Compression.ZipFile.OpenRead(backup))
+                Assert.Equal(new[] { "Old.dll", "PRESTACONNECT.exe", "PRESTACONNECT.exe.config" }, z.Entries.Select(e => e.FullName).OrderBy(x => x).ToArray());
             r = Cli.Run("restore", backup, inst);
             Assert.True(r.Code == 0, r.Out);
             Assert.Equal("3.2.0.0", FileVersion(inst));
