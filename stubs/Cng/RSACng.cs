@@ -8,7 +8,11 @@ namespace PrestaConnect.Updater.Signing
     {
         private readonly RSA _rsa;
 
-        public RSACng() : this(2048) { }
+        public RSACng()
+        {
+            _rsa = RSA.Create();
+            KeySizeValue = _rsa.KeySize;
+        }
 
         public RSACng(int keySize)
         {

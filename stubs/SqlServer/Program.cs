@@ -40,7 +40,7 @@ namespace SqlServerStandIn
         private const byte SqlBatch = 0x01, Rpc = 0x03, Login7 = 0x10, TransactionManager = 0x0E, PreLogin = 0x12;
         private const int PacketSize = 4096;
         /// <summary>SQL_Latin1_General_CP1_CI_AS, written by the client into every string parameter.</summary>
-        private static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
+        internal static readonly byte[] Collation = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
 
         private readonly TcpClient _client;
         private readonly NetworkStream _net;
@@ -66,7 +66,8 @@ namespace SqlServerStandIn
                     var reply = new Tokens();
                     try { Handle(type, message, reply); }
                     catch (Exception ex) { reply = new Tokens(); reply.Error(ex.Message); reply.Done(0x02, 0, 0xFD); }
-                    if (reply.ToArray().Length > 0) Send(reply.ToArray());
+                    byte[] payload = reply.ToArray();
+                    if (payload.Length > 0) Send(payload);
                 }
             }
             catch (IOException) { }
@@ -101,7 +102,8 @@ namespace SqlServerStandIn
                     reply.Done(0, 0, 0xFD);
                     return;
                 case SqlBatch:
-                    Execute(Utf16(m, AfterHeaders(m), (m.Length - AfterHeaders(m)) / 2), new Dictionary<string, object>(), reply, false);
+                    int text = AfterHeaders(m);
+                    Execute(Utf16(m, text, (m.Length - text) / 2), new Dictionary<string, object>(), reply, false);
                     return;
                 case Rpc:
                     ExecuteRpc(m, reply);
@@ -394,7 +396,7 @@ namespace SqlServerStandIn
             {
                 Write(new byte[] { 0, 0, 0, 0, 0x01, 0x00 });
                 if (isInt[i]) Write(new byte[] { 0x26, 4 });
-                else { Write(new byte[] { 0xE7, 0x40, 0x1F }); Write(new byte[] { 0x09, 0x04, 0xD0, 0x00, 0x34 }); }
+                else { Write(new byte[] { 0xE7, 0x40, 0x1F }); Write(Session.Collation); }
                 string name = r.GetName(i);
                 _s.WriteByte((byte)name.Length);
                 Write(Encoding.Unicode.GetBytes(name));
