@@ -1,5 +1,6 @@
 // Stand-in for Windows CNG's RSACng (System.Security.Cryptography), which Mono does not implement:
-// compiled into the updater only off Windows. The RSA work is done by RSA.Create().
+// compiled into the updater only off Windows. The RSA work is done by RSACryptoServiceProvider,
+// which under Mono makes a key of the size asked (RSA.Create(size) gives 1024 bits whatever the size).
 using System.Security.Cryptography;
 
 namespace PrestaConnect.Updater.Signing
@@ -16,8 +17,8 @@ namespace PrestaConnect.Updater.Signing
 
         public RSACng(int keySize)
         {
-            _rsa = RSA.Create(keySize);
-            KeySizeValue = keySize;
+            _rsa = new RSACryptoServiceProvider(keySize);
+            KeySizeValue = _rsa.KeySize;
         }
 
         public override RSAParameters ExportParameters(bool includePrivateParameters) => _rsa.ExportParameters(includePrivateParameters);

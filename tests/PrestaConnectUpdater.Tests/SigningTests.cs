@@ -37,7 +37,11 @@ namespace PrestaConnectUpdater.Tests
             Assert.True(r.Code == 0, r.Out);
             string id = r.Out.Substring(r.Out.IndexOf("Identifiant : ") + 14, 16);
             Assert.Contains(id, File.ReadAllText(trust));
-            Assert.Contains(id, File.ReadAllText(Path.Combine(keys, "renbevo-update.public.json")));
+            string pub = File.ReadAllText(Path.Combine(keys, "renbevo-update.public.json")).Replace("\\/", "/");
+            Assert.Contains(id, pub);
+            // The pair has Signer.KeySizeBits (3072) bits: a 384-byte modulus.
+            int m = pub.IndexOf("<Modulus>") + 9;
+            Assert.Equal(384, Convert.FromBase64String(pub.Substring(m, pub.IndexOf("</Modulus>") - m)).Length);
             byte[] pfx = File.ReadAllBytes(Path.Combine(keys, "renbevo-update.pfx"));
 
             r = Cli.Run("keygen", "--out", keys, "--password", Password);
