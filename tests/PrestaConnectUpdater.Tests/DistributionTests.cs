@@ -88,9 +88,7 @@ namespace PrestaConnectUpdater.Tests
         public void IndexSignedByUntrustedKeyOrNonLoopbackHttpIsRefused()
         {
             string repo = Repository(new[] { "3.3-12.25-91" });
-            string other = Path.Combine(Cli.NewDir(), "k");
-            Assert.Equal(0, Cli.Run("keygen", "--out", other, "--password", Password).Code);
-            var r = Cli.Run("check-update", "--source", repo, Cli.Install("3.2-12.25-91"), "--trusted-key", Path.Combine(other, "renbevo-update.public.json"));
+            var r = Cli.Run("check-update", "--source", repo, Cli.Install("3.2-12.25-91"), "--trusted-key", SigningTests.Other.Value.Public);
             Assert.Equal(1, r.Code);
             Assert.Contains("Refus : signature invalide pour le index des versions", r.Out);
 

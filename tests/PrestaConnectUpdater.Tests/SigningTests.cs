@@ -24,7 +24,7 @@ namespace PrestaConnectUpdater.Tests
         }
 
         internal static readonly Lazy<Key> Trusted = new Lazy<Key>(() => new Key());
-        private static readonly Lazy<Key> Other = new Lazy<Key>(() => new Key());
+        internal static readonly Lazy<Key> Other = new Lazy<Key>(() => new Key());
 
         [Fact]
         public void KeygenWritesPairAndTrustFileAndNeverOverwrites()
