@@ -186,9 +186,10 @@ Codes de sortie : 0 = ok, 1 = refus/echec, 2 = erreur d'usage.";
 
         private static int DoVerify(List<string> a)
         {
-            if (a.Count < 1) { Console.WriteLine(Usage); return 2; }
-            // Options are taken out before a[0] and a[1] are read as the package and the folder.
+            // Options are taken out before the count check and before a[0] and a[1] are read as
+            // the package and the folder.
             var migrate = DistributionCommands.MigrationOption(a);
+            if (a.Count < 1) { Console.WriteLine(Usage); return 2; }
             var info = InstallInfo.Read(Dir(a.Count > 1 ? a[1] : null));
             var package = UpdatePackage.Open(a[0]);
             // An empty list means applicable. Warnings are printed but never change the exit code.

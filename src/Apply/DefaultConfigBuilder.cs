@@ -84,7 +84,13 @@ namespace PrestaConnect.Updater.Apply
 
             // --- 1) connection strings: one <add> per declared connection string, compiled default ---
             var cs = root.Element("connectionStrings");
-            if (cs == null) { cs = new XElement("connectionStrings"); root.AddFirst(cs); }
+            // configSections must stay the first child, so a new section goes right after it.
+            if (cs == null)
+            {
+                cs = new XElement("connectionStrings");
+                var sections = root.Element("configSections");
+                if (sections != null) sections.AddAfterSelf(cs); else root.AddFirst(cs);
+            }
 
             // Keep the provider of an entry that already exists in the host config; default to SqlClient.
             var existingProviders = cs.Elements("add")

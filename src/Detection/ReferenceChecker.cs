@@ -74,7 +74,7 @@ namespace PrestaConnect.Updater.Detection
                 string mainExe = Path.Combine(dir, exeName);
                 if (!File.Exists(mainExe)) return new[] { exeName + " introuvable." };
 
-                var configRedirects = ReadRedirects(mainExe + ".config");
+                var configRedirects = ReadRedirects(mainExe + ".config", errors);
                 foreach (var rd in configRedirects)
                 {
                     string redirected = FindFile(dir, rd.Name);
@@ -197,7 +197,7 @@ namespace PrestaConnect.Updater.Detection
                 public Version New;
             }
 
-            private static List<Redirect> ReadRedirects(string configPath)
+            private static List<Redirect> ReadRedirects(string configPath, List<string> errors)
             {
                 var result = new List<Redirect>();
                 if (!File.Exists(configPath)) return result;
@@ -218,7 +218,7 @@ namespace PrestaConnect.Updater.Detection
                         result.Add(new Redirect { Name = (string)id.Attribute("name"), Lo = lo, Hi = hi, New = nv });
                     }
                 }
-                catch (Exception) { }
+                catch (Exception ex) { errors.Add($"{Path.GetFileName(configPath)} illisible ({ex.Message})"); }
                 return result;
             }
         }

@@ -34,7 +34,7 @@ namespace PrestaConnect.Updater.Distribution
 
             // Un paquet non valide ne doit jamais pouvoir arriver dans le canal
             // stable ; il reste publiable dans tout canal hors stable.
-            if (channel == "stable" && !manifest.Validated)
+            if (string.Equals(channel, "stable", StringComparison.OrdinalIgnoreCase) && !manifest.Validated)
                 throw new InvalidOperationException("Paquet non valide par Renbevo (--validated-by a la fabrication) : il ne peut pas etre publie dans le canal stable.");
             string variant = Variant.Key(manifest.SageVariant, manifest.SageInterop, manifest.PrestaShopVariant);
             string relDir = "packages/" + variant + "/" + manifest.Version + "/";

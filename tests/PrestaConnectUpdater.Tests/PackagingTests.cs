@@ -124,6 +124,11 @@ namespace PrestaConnectUpdater.Tests
             Assert.Contains("Initial Catalog=SAGE;", written);
             Assert.DoesNotContain("site_", written);
             Assert.DoesNotContain("SITEDB", written);
+
+            // Without a connectionStrings section, the one written comes after configSections.
+            File.WriteAllText(cfg, System.Text.RegularExpressions.Regex.Replace(File.ReadAllText(cfg), "<connectionStrings>.*</connectionStrings>", "", System.Text.RegularExpressions.RegexOptions.Singleline));
+            Assert.Equal(0, Cli.Run("make-default-config", Path.Combine(inst, "PRESTACONNECT.exe"), cfg, outFile).Code);
+            Assert.Equal("configSections", System.Xml.Linq.XDocument.Load(outFile).Root.Elements().First().Name.LocalName);
         }
     }
 }

@@ -99,6 +99,7 @@ namespace PrestaConnectUpdater.Tests
             var r = Cli.Run("publish", unvalidated, "--repo", repo, "--key", key, "--password", Password);
             Assert.Equal(1, r.Code);
             Assert.Contains("ne peut pas etre publie dans le canal stable", r.Out);
+            Assert.Equal(1, Cli.Run("publish", unvalidated, "--repo", repo, "--key", key, "--password", Password, "--channel", "Stable").Code);
 
             foreach (var name in new[] { "3.3-12.25-91", "3.3-12.25-91", "3.3-12.20-91" })
             {
