@@ -24,15 +24,15 @@ namespace PrestaConnect.Updater
 
         public static int Keygen(List<string> a)
         {
-            string privateFile = Program.Opt(a, "--out");
+            string outDir = Program.Opt(a, "--out");
             string trustFile = Program.Opt(a, "--trust-file");
             string password = Password(a);
-            if (privateFile == null) { return Program.UsageError(); }
-            string kid, publicFile;
-            string created = Signer.GenerateKeyPair(Path.GetFullPath(privateFile), password,
-                trustFile == null ? null : Path.GetFullPath(trustFile), out kid, out publicFile);
-            Console.WriteLine("Cle creee. Identifiant : " + created);
-            Console.WriteLine("  CLE PRIVEE (protegee par le mot de passe) : " + kid);
+            if (outDir == null) { return Program.UsageError(); }
+            string pfxPath, publicFile;
+            string keyId = Signer.GenerateKeyPair(Path.GetFullPath(outDir), password,
+                trustFile == null ? null : Path.GetFullPath(trustFile), out pfxPath, out publicFile);
+            Console.WriteLine("Cle creee. Identifiant : " + keyId);
+            Console.WriteLine("  CLE PRIVEE (protegee par le mot de passe) : " + pfxPath);
             Console.WriteLine("    -> a conserver hors du depot de code, sauvegardee (la perdre = plus aucune mise a jour signable) et jamais diffusee.");
             Console.WriteLine("  Cle publique : " + publicFile);
             if (trustFile != null)
@@ -75,8 +75,8 @@ namespace PrestaConnect.Updater
             if (a.Count < 1 || repo == null || keyFile == null) { return Program.UsageError(); }
             using (var rsa = Signer.LoadPrivateKey(Path.GetFullPath(keyFile), password))
             {
-                string version = Publisher.Publish(Path.GetFullPath(a[0]), Path.GetFullPath(repo), channel, rsa, Console.WriteLine);
-                Console.WriteLine("Publie dans le canal " + channel + " : " + version);
+                string indexFile = Publisher.Publish(Path.GetFullPath(a[0]), Path.GetFullPath(repo), channel, rsa, Console.WriteLine);
+                Console.WriteLine("Publie dans le canal " + channel + " : " + indexFile);
             }
             return 0;
         }
