@@ -433,9 +433,6 @@ Codes de sortie : 0 = ok, 1 = refus/echec, 2 = erreur d'usage.";
                 Console.WriteLine("ERREUR : " + missing);
                 return 2;
             }
-            // The typed variables are overwritten with the resolved values, so the manifest below
-            // carries the exe's values, not what was typed.
-            typedVersion = version; typedSage = sage.ToString(); typedPs = ps.ToString();
             var validatedBy = Opt(a, "--validated-by");
             var previous = Opt(a, "--previous");
             var removed = Opt(a, "--removed");
@@ -458,11 +455,11 @@ Codes de sortie : 0 = ok, 1 = refus/echec, 2 = erreur d'usage.";
             var signPassword = DistributionCommands.Password(a, "--sign-password");
             var manifest = new ReleaseManifest
             {
-                Version = typedVersion,
+                Version = version,
                 MinSourceVersion = Opt(a, "--min-source"),
-                SageVariant = int.Parse(typedSage),
+                SageVariant = sage,
                 SageInterop = interop,
-                PrestaShopVariant = int.Parse(typedPs),
+                PrestaShopVariant = ps,
                 ReleaseNotes = Opt(a, "--notes"),
                 RemovedFiles = removed == null
                     ? new List<string>()

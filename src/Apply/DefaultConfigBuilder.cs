@@ -127,7 +127,7 @@ namespace PrestaConnect.Updater.Apply
             {
                 // An empty default is written as <value />.
                 XNode value = s.DefaultValue.Length == 0
-                    ? (XNode)new XElement("value")
+                    ? new XElement("value")
                     : new XElement("value", s.DefaultValue);
                 group.Add(new XElement("setting",
                     new XAttribute("name", s.Name),

@@ -374,7 +374,7 @@ namespace PrestaConnect.Updater.Detection
                     finally { (cmd as IDisposable)?.Dispose(); }
                 }
             }
-            catch (System.Reflection.TargetInvocationException tie) { throw tie.InnerException ?? tie; }
+            catch (TargetInvocationException tie) { throw tie.InnerException ?? tie; }
             finally { AppDomain.CurrentDomain.AssemblyResolve -= resolver; }
         }
         #endregion

@@ -115,8 +115,7 @@ namespace PrestaConnect.Updater.Detection
                 // The name is matched without regard to case, and the first matching setting wins.
                 // A missing value element gives null. The file is parsed again on every call, and
                 // a missing or unreadable file gives null instead of throwing.
-                var node = doc.Descendants("setting").Where((XElement s) => string.Equals((string)s.Attribute("name"), name, StringComparison.OrdinalIgnoreCase)).Select((XElement s) => (string)s.Element("value")).FirstOrDefault();
-                return node;
+                return doc.Descendants("setting").Where((XElement s) => string.Equals((string)s.Attribute("name"), name, StringComparison.OrdinalIgnoreCase)).Select((XElement s) => (string)s.Element("value")).FirstOrDefault();
             }
             catch { return null; }
         }

@@ -74,8 +74,7 @@ namespace PrestaConnect.Updater.Detection
             Add("Installation", CheckLevel.Ok, $"Version {Install.AppVersion}");
 
             if (Install.SageVariant == null || Install.PrestaShopVariant == null)
-                Add("Variante", CheckLevel.Blocking, "Variante Sage/PrestaShop illisible : " + string.Join(" ; ", Install.Warnings))
-                    ;
+                Add("Variante", CheckLevel.Blocking, "Variante Sage/PrestaShop illisible : " + string.Join(" ; ", Install.Warnings));
             else
                 Add("Variante", CheckLevel.Ok, Manifest.Variant.Describe(Install.SageVariant.Value, Install.SageInterop, Install.PrestaShopVariant.Value));
         }

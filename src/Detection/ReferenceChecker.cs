@@ -130,7 +130,7 @@ namespace PrestaConnect.Updater.Detection
                             // The fallback is the runtime directory's copy. Finding only a
                             // different version there is a warning, and finding nothing is an
                             // error.
-                            string fxPath = System.IO.Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), refName.Name + ".dll");
+                            string fxPath = Path.Combine(System.Runtime.InteropServices.RuntimeEnvironment.GetRuntimeDirectory(), refName.Name + ".dll");
                             Version fxVer = null;
                             try { if (File.Exists(fxPath)) fxVer = AssemblyName.GetAssemblyName(fxPath).Version; } catch (Exception) { }
                             if (fxVer == null)

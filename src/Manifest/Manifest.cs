@@ -163,7 +163,7 @@ namespace PrestaConnect.Updater.Manifest
             if (parts[0].Contains("."))
             {
                 string interop = Variant.NormalizeInterop(parts[0]);
-                int? sage = interop == null ? (int?)null : EnvironmentDetector.SageVariantFromVersion(interop);
+                int? sage = interop == null ? null : EnvironmentDetector.SageVariantFromVersion(interop);
                 if (sage == null) return false;
                 target = new MigrationTarget(sage.Value, interop, ps);
                 return true;
